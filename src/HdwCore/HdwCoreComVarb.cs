@@ -15,7 +15,9 @@ public enum AdapterType
 {
 	Dongle = 0,
 	Enrollment = 1,
-	Network = 2
+	Network = 2,
+	Emulator = 3,
+	Unknown = 4
 }
 
 public enum AppVersion
