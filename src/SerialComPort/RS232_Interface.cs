@@ -992,6 +992,7 @@ namespace AdapterCheck.SerialComPort
                                 // buffer before Com_State is set to 1, so a poller that sees 1
                                 // also sees the data.
                                 Array.Copy(_EmpfBuff, Dat.RxData, _Reclength + 2);
+                                Dat.RxD_STB = _RecSTB;
                                 Com_State = 1;
                                 _RecStep = (byte)DnglRxD_Step.stp_STX;	// Empfangsschritt auf 0 um erneut auf stx zu prüfen
 
@@ -1042,6 +1043,8 @@ namespace AdapterCheck.SerialComPort
 
             // Empfangszähler zurücksetzen
             _EmpfCnt = 0;
+            // A new telegram waits for a new answer, so the state of the previous one is cleared.
+            _Com_State = 0;
 
             try
             {
