@@ -24,7 +24,8 @@ class DongleStandIn
 		var pos = args.Where(a => !a.StartsWith("--")).ToArray();
 		string com = pos[1];
 		Register(com);
-		using (var line = new FileStream(pos[0], FileMode.Open, FileAccess.ReadWrite))
+		// Unbuffered: Mono's FileStream would write the bytes it has read back with the answer.
+		using (var line = new FileStream(pos[0], FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1))
 		{
 			while (true)
 			{

@@ -16,8 +16,9 @@ public class PortTests
 {
 	static readonly string Run = Environment.GetEnvironmentVariable("ADAPTERCHECK_RUN");
 
-	// The device end of COM9, which no stand-in holds.
-	static readonly Lazy<FileStream> Dev9 = new Lazy<FileStream>(() => new FileStream(Path.Combine(Run, "dev9"), FileMode.Open, FileAccess.ReadWrite));
+	// The device end of COM9, which no stand-in holds; unbuffered, as Mono's FileStream would
+	// write the bytes it has read back with the next write.
+	static readonly Lazy<FileStream> Dev9 = new Lazy<FileStream>(() => new FileStream(Path.Combine(Run, "dev9"), FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1));
 
 	[Fact]
 	public void ScanListsTheAnsweringAdaptersInPortOrder()
