@@ -40,10 +40,21 @@ public class PortTests
 	{
 		// Length 5: start block 0x41 and data 02 43 44 45, the 0x02 stuffed, then the checksum
 		// over the first six bytes.
-		var data = SendAnswered(new byte[] { 0x02, 0x05, 0x41, 0x02, 0x00, 0x43, 0x44, 0x45, 0x6D }, 1);
+		var data = SendAnswered(1, new byte[] { 0x02, 0x05, 0x41, 0x02, 0x00, 0x43, 0x44, 0x45, 0x6D });
 
 		Assert.Equal(1, data.result);
 		Assert.Equal(new byte[] { 0x02, 0x05, 0x41, 0x02, 0x43, 0x44, 0x45 }, data.set.RxData.Take(7));
+	}
+
+	[Fact]
+	public void AFrameIsReceivedAfterStrayBytesAndWhenSplitAfterAStuffed02()
+	{
+		// 120 stray bytes in four reads, then five more without a 0x02, then the frame above split
+		// right after its stuffed 0x02.
+		var data = SendAnswered(1, new byte[30], new byte[30], new byte[30], new byte[30], new byte[] { 0x41, 0x43, 0x44, 0x45, 0x46 },
+			new byte[] { 0x02, 0x05, 0x41, 0x02 }, new byte[] { 0x00, 0x43, 0x44, 0x45, 0x6D });
+
+		Assert.Equal(1, data.result);
 	}
 
 	[Theory]
@@ -51,7 +62,7 @@ public class PortTests
 	[InlineData(new byte[] { 0x02, 0x05, 0xF0, 0x41, 0x43, 0x44, 0x45, 0xE7 }, 1)] // start block 0xF0
 	public void AnAnswerThatIsNotValidGivesResult2(byte[] frame, int answers)
 	{
-		Assert.Equal(2, SendAnswered(frame, answers).result);
+		Assert.Equal(2, SendAnswered(answers, frame).result);
 	}
 
 	[Fact]
@@ -82,9 +93,9 @@ public class PortTests
 
 	/// <summary>
 	/// Sends a telegram on COM9 while the test answers each of the first `answers` telegrams on
-	/// dev9 with `frame`.
+	/// dev9 with `chunks`, written one at a time.
 	/// </summary>
-	static (byte result, ComDataSet set) SendAnswered(byte[] frame, int answers)
+	static (byte result, ComDataSet set) SendAnswered(int answers, params byte[][] chunks)
 	{
 		OpenCom9();
 		var responder = new Thread(() =>
@@ -92,8 +103,12 @@ public class PortTests
 			for (int i = 0; i < answers; i++)
 			{
 				Dev9.Value.Read(new byte[256], 0, 256);
-				Dev9.Value.Write(frame, 0, frame.Length);
-				Dev9.Value.Flush();
+				foreach (var chunk in chunks)
+				{
+					Dev9.Value.Write(chunk, 0, chunk.Length);
+					Dev9.Value.Flush();
+					Thread.Sleep(30);
+				}
 			}
 		}) { IsBackground = true };
 		responder.Start();

@@ -617,15 +617,15 @@ namespace AdapterCheck.SerialComPort
         }
         /// <summary>
         /// Both buffers hold 120 bytes. If a read would append beyond that, Array.Copy throws, the
-        /// exception is swallowed, and the bytes just read are lost.
+        /// receiver is reset, and the bytes just read are lost.
         /// </summary>
         static byte[] _EmpfBuff = new byte[120];        // ser.Empfangspuffer
         static byte[] ComBuffer = new byte[120];
         // Enthält der aktuell im ComBuffer enthaltende Datensatz die Daten der AdpaterCard?
         static byte _Com_State;
         /// <summary>
-        /// This is the index in ComBuffer up to which bytes have already been parsed, so a later
-        /// event continues where the previous one stopped.
+        /// This is the index in ComBuffer up to which the bytes of the current read have been
+        /// parsed.
         /// </summary>
         static int _RedCnt;                             // Zählervariable für Aufruf des OnComm-Events würde mit einem FOR-Schleifenzähler arbeiten
         static int _WrtCnt;                             // Zählervariable für Aufruf des OnComm-Events
@@ -852,8 +852,9 @@ namespace AdapterCheck.SerialComPort
                 for (int i = _RedCnt; i < _DatLen; i++)         // Daten adressieren
                 {
                     _RedCnt++;
-                    // Wenn 1.Char STX und 2.Char nicht NUL
-                    if (((ComBuffer[i] == 0x02) && (ComBuffer[i + 1] != 0x00)))
+                    // Wenn 1.Char STX und 2.Char nicht NUL; the unstuffed length byte and a 0x02
+                    // without a following byte in this read are taken as they are.
+                    if (((ComBuffer[i] == 0x02) && (i + 1 < _DatLen) && (ComBuffer[i + 1] != 0x00) && (_RecStep != (byte)DnglRxD_Step.stp_len)))
                     {
                         // in Empfangsschritt STX suchen
                         _RecStep = (byte)DnglRxD_Step.stp_STX;
@@ -1021,10 +1022,15 @@ namespace AdapterCheck.SerialComPort
 
                     }
                 }
+                // Every byte read has been parsed and a frame in progress is kept in _EmpfBuff, so
+                // the next read is placed at the start of ComBuffer again.
+                _DatLen = 0;
+                _RedCnt = 0;
             }
             catch
             {
-
+                // A failed read or a frame beyond the buffers starts the receiver afresh.
+                ResetComportPara();
             }
 
         }
