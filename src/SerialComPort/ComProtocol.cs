@@ -41,7 +41,6 @@ public class ComProtocol
 
 	public byte TxCCDnglPrtcl(ComDataSet CDts)
 	{
-		byte ret = 0;
 		CDts.TxData[0] = 2;
 		CDts.TxData[1] = Convert.ToByte(CDts.TxD_len);
 		CDts.TxData[2] = CDts.TxD_STB;
@@ -64,22 +63,18 @@ public class ComProtocol
 		{
 			CDts.TxData[i] = CDts.TxD_NtzD[i - 14];
 		}
-		dataLen = CDts.TxData[1];
 		CDts.TxData[Convert.ToByte(dataLen + 1)] = Convert.ToByte(Checksum.CrC16(CDts.TxData, Convert.ToByte(checked(dataLen + 1))));
 		CDts.Laenge = Convert.ToByte(checked(dataLen + 2));
-		ret = RsIntf.Data_Transmit(CDts);
-		return ret;
+		return RsIntf.Data_Transmit(CDts);
 	}
 
 	public byte RxCCDnglPrtcl(ComDataSet CDts)
 	{
-		byte ret = 0;
-		return ret;
+		return 0;
 	}
 
 	public byte TxEntrollPrtcl(ComDataSet CDts)
 	{
-		byte ret = 0;
 		CDts.TxData[0] = 2;
 		CDts.TxData[1] = Convert.ToByte(CDts.TxD_len);
 		CDts.TxData[2] = CDts.TxD_STB;
@@ -91,12 +86,11 @@ public class ComProtocol
 		CDts.TxData[Convert.ToByte(dataLen + 1)] = Convert.ToByte(Checksum.CrC16(CDts.TxData, Convert.ToByte(checked(dataLen + 1))));
 		CDts.Laenge = Convert.ToByte(checked(dataLen + 2));
 		RsIntf.Data_Transmit(CDts);
-		return ret;
+		return 0;
 	}
 
 	public byte RxEntrollPrtcl(ComDataSet CDts)
 	{
-		byte ret = 0;
-		return ret;
+		return 0;
 	}
 }
