@@ -19,11 +19,8 @@ namespace AdapterCheck.SerialComPort
         /// <returns>[USHORT] CRC-Prüfsumme</returns>
         public ushort CrC16(byte[] TxD_B, int TxD_length)
         {
-            // Variable vom Short Typ für die Prüfsumme
-            ushort checksum = 0;
             //Temp-Variable
             ushort sum;
-            byte t =0 ;
 
             // 16-Bit Cast initialisieren
             sum = 0;
@@ -39,10 +36,9 @@ namespace AdapterCheck.SerialComPort
                 {
                     sum -= 0xFF;                                        // Wenn ja ziehe Stellenanzahl ab
                 }
-                t = TxD_B[i];                                           // Daten auf den Puffer addieren falls erfolgt ein 
                 // A byte added to a sum of at most 0xFF gives at most 0x1FE, so one subtraction of
                 // 0xFF is always enough to bring it back into the byte range.
-                sum += (byte)t;                                       // überlauf dann sind die Anzahl der überlauf
+                sum += TxD_B[i];                                        // Daten auf den Puffer addieren falls erfolgt ein überlauf dann sind die Anzahl der überlauf
                 if (sum > 0xFF)                                         // zusätzliche bits, prüfen und ggf. abziehen
                 {
                     sum -= 0xFF;
@@ -52,8 +48,7 @@ namespace AdapterCheck.SerialComPort
 
             // With a length of zero the loop does not run and the result is 0. The result never
             // exceeds 0xFF, which is why callers can convert it to a byte without overflow.
-            checksum = sum;
-            return checksum;
+            return sum;
         }
     }
 
