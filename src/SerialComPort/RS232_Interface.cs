@@ -815,12 +815,10 @@ namespace AdapterCheck.SerialComPort
         /// <param name="CmpNm"> Prüfung ob es diesen Comport gibt</param>
         public bool ComportExist(string CmpNm)
         {
-            bool _cport = false; ;
             // Get a list of serial port names.
             string[] ports = SerialPort.GetPortNames();
             //wenn string "COM1" existiert 
-            _cport = ports.Contains(CmpNm);
-            return _cport;
+            return ports.Contains(CmpNm);
         }
 
         /// <summary> 
@@ -974,13 +972,9 @@ namespace AdapterCheck.SerialComPort
                             byte crc_empf = ComBuffer[i];		    // Die Zeitvariable den Checksummenvergleich
                             // The checksum covers the first length + 1 stored bytes, starting with
                             // STX. With a length of 5 this is 6 bytes of _EmpfBuff.
-                            byte RecCrc = System.Convert.ToByte(_Reclength + 2);
-                            int a;
-                            a = _Reclength;
-                            a += 1;
                             // CrC16 never returns more than 0xFF, so the conversion to a byte
                             // cannot overflow.
-                            byte crc = System.Convert.ToByte(Checksumme.CrC16(_EmpfBuff, a));
+                            byte crc = System.Convert.ToByte(Checksumme.CrC16(_EmpfBuff, _Reclength + 1));
 
                             if (crc_empf == crc)
                             {
