@@ -124,12 +124,12 @@ namespace AdapterCheck.HdwCore
                         // serenum stores its devices as values named "0", "1", "2", and so on. The
                         // loop reads them in order and stops at the first missing index or when
                         // the key is absent.
-                        using (var registryKey2 = Registry.LocalMachine.OpenSubKey(baseOnlineUsbEnumKey))
+                        using (var serenumKey = Registry.LocalMachine.OpenSubKey(baseOnlineUsbEnumKey))
                         {
-                            if (registryKey2 == null)
+                            if (serenumKey == null)
                                 break;
 
-                            var kval = registryKey2.GetValue(keyIndex.ToString());
+                            var kval = serenumKey.GetValue(keyIndex.ToString());
                             if (kval == null)
                                 break;
 
@@ -138,7 +138,7 @@ namespace AdapterCheck.HdwCore
                                 // A serenum entry belongs to this adapter only if its instance
                                 // path ends with the USB device ID.
                                 if (!kval.ToString().EndsWith(deviceId)) continue;
-                                using (var usbDeviceKey = Registry.LocalMachine.OpenSubKey($@"{BaseUsbEnumKey}\{deviceId}\{"Device Parameters"}"))
+                                using (var usbDeviceKey = Registry.LocalMachine.OpenSubKey($@"{BaseUsbEnumKey}\{deviceId}\Device Parameters"))
                                 {
                                     if (usbDeviceKey == null) continue;
 
